@@ -284,8 +284,6 @@ namespace ReportServer
         {
             string name = operation.Name.LocalName, path = operation.Element(Ns + "ItemPath").Value;
             string[] item = Item(path);
-            XElement rdl = XElement.Parse(item[0]);
-            XNamespace r = rdl.Name.Namespace;
             XElement answer;
             switch (name)
             {
@@ -295,7 +293,8 @@ namespace ReportServer
                                                                  new XElement(Ns + "ValidValuesQueryBased", ((string)p.Element("ValidValuesQueryBased")).ToLower())));
                     break;
                 case "GetItemDataSources":
-                    answer = new XElement(Ns + "DataSources", from d in rdl.Descendants(r + "DataSource")
+                    XElement rdl = XElement.Parse(item[0]);
+                    answer = new XElement(Ns + "DataSources", from d in rdl.Descendants(rdl.Name.Namespace + "DataSource")
                                                               select new XElement(Ns + "DataSource", new XElement(Ns + "Name", (string)d.Attribute("Name"))));
                     break;
                 case "GetProperties":
