@@ -59,6 +59,10 @@ namespace ReportViewerWebApplication
                 string value_path = "";
                 try
                 {
+                    if (!report_url.StartsWith(ConfigurationManager.AppSettings["ReportServerUrl"], StringComparison.Ordinal))
+                    {
+                        throw new Exception("report_url is not on the report server");
+                    }
                     rs = new ReportingService2010();
                     rs.Url = report_url.Split(new string[] { "/ReportServer/" }, StringSplitOptions.None)[0] + "/ReportServer" + wsdl;
                     rs.Credentials = System.Net.CredentialCache.DefaultCredentials;
@@ -128,7 +132,7 @@ namespace ReportViewerWebApplication
                             }
                             catch (Exception ex)
                             {
-                                Label1.Text = ex.Message;
+                                Label1.Text = Server.HtmlEncode(ex.Message);
                                 Label1.ForeColor = System.Drawing.Color.Red;
                                 ReportViewer1.Visible = false;
                             }
@@ -173,7 +177,7 @@ namespace ReportViewerWebApplication
                         }
                         catch (Exception ex)
                         {
-                            Label1.Text = ex.Message;
+                            Label1.Text = Server.HtmlEncode(ex.Message);
                             Label1.ForeColor = System.Drawing.Color.Red;
                             ReportViewer1.Visible = false;
                         }
@@ -189,7 +193,7 @@ namespace ReportViewerWebApplication
                     string ReportPath = "";
                     if (report_url.Contains('?'))
                     {
-                        string querystring = Server.UrlDecode(report_url.Split(new string[] { "?" }, StringSplitOptions.None)[1]);
+                        string querystring = report_url.Split(new string[] { "?" }, StringSplitOptions.None)[1];
                         string[] paramtersarray = querystring.Split('&');
                         string command1 = paramtersarray[0].Split('=')[0];
                         ReportPath = command1.ToString().Trim();
@@ -207,7 +211,7 @@ namespace ReportViewerWebApplication
                         {
                             if (!paramtersarray[i].Split('=')[0].Contains(":"))
                             {
-                                reportParameters[x] = new ReportParameter(paramtersarray[i].Split('=')[0], paramtersarray[i].Split('=')[1]);
+                                reportParameters[x] = new ReportParameter(paramtersarray[i].Split('=')[0], paramtersarray[i].Split(new char[] { '=' }, 2)[1]);
                                 x++;
                                 reportFound = true;
                             }
@@ -221,7 +225,7 @@ namespace ReportViewerWebApplication
 
                     ReportViewer1.ProcessingMode = ProcessingMode.Remote;
                     ReportViewer1.ServerReport.ReportServerUrl = new Uri(ReportServerUrl);
-                    ReportViewer1.ServerReport.ReportPath = Server.UrlDecode(ReportPath);
+                    ReportViewer1.ServerReport.ReportPath = ReportPath;
                     if (change_rdce)
                     {
                         if (!reportFound)
@@ -241,7 +245,7 @@ namespace ReportViewerWebApplication
                             }
                             catch (Exception ex)
                             {
-                                Label1.Text = ex.Message;
+                                Label1.Text = Server.HtmlEncode(ex.Message);
                                 Label1.ForeColor = System.Drawing.Color.Red;
                                 ReportViewer1.Visible = false;
                             }
@@ -296,14 +300,14 @@ namespace ReportViewerWebApplication
                 }
                 catch (Exception ex)
                 {
-                    Label1.Text = ex.Message;
+                    Label1.Text = Server.HtmlEncode(ex.Message);
                     Label1.ForeColor = System.Drawing.Color.Red;
                     ReportViewer1.Visible = false;
                 }                
             }
             catch (Exception ex)
             {
-                Label1.Text = ex.Message;
+                Label1.Text = Server.HtmlEncode(ex.Message);
                 Label1.ForeColor = System.Drawing.Color.Red;
                 ReportViewer1.Visible = false;
             }
@@ -311,7 +315,7 @@ namespace ReportViewerWebApplication
 
         protected void ReportViewer1_ReportError(object sender, ReportErrorEventArgs e)
         {
-            Label1.Text = e.Exception.Message;
+            Label1.Text = Server.HtmlEncode(e.Exception.Message);
             Label1.ForeColor = System.Drawing.Color.Red;
             ReportViewer1.Visible = false;
         }
@@ -323,14 +327,17 @@ namespace ReportViewerWebApplication
             SqlCommand Cmd = new SqlCommand("SELECT [Parameter]" + " FROM [dbo].[Catalog]" + " WHERE [Path] = @Path", Con);
             Cmd.CommandType = System.Data.CommandType.Text;
             Cmd.Parameters.AddWithValue("@Path", (object)report_path ?? string.Empty);
-            Con.Open();
-            SqlDataReader reader = Cmd.ExecuteReader();
-            while (reader.Read())
+            using (Con)
             {
-                Parameter = reader["Parameter"].ToString();
+                Con.Open();
+                SqlDataReader reader = Cmd.ExecuteReader();
+                while (reader.Read())
+                {
+                    Parameter = reader["Parameter"].ToString();
+                }
+                reader.Close();
+                Con.Close();
             }
-            reader.Close();
-            Con.Close();
 
             MemoryStream ms = null;
             byte[] xmlBytes = System.Text.Encoding.UTF8.GetBytes(Parameter);
@@ -361,13 +368,16 @@ namespace ReportViewerWebApplication
             Cmd.CommandType = System.Data.CommandType.Text;
             Cmd.Parameters.AddWithValue("@Parameter", CatalogXml);
             Cmd.Parameters.AddWithValue("@Path", (object)report_path ?? string.Empty);
-            Con.Open();
-            reader = Cmd.ExecuteReader();
-            while (reader.Read())
+            using (Con)
             {
+                Con.Open();
+                SqlDataReader reader = Cmd.ExecuteReader();
+                while (reader.Read())
+                {
+                }
+                reader.Close();
+                Con.Close();
             }
-            reader.Close();
-            Con.Close();
         }        
     }
 }

@@ -81,7 +81,7 @@ namespace Microsoft.Reporting.WebForms
                     if (ex.Response == null) throw;
                     using (StreamReader reader = new StreamReader(ex.Response.GetResponseStream()))
                     {
-                        throw new Exception(reader.ReadToEnd(), ex);
+                        throw new Exception(HttpUtility.HtmlDecode(reader.ReadToEnd()), ex);
                     }
                 }
             }
