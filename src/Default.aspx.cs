@@ -195,8 +195,7 @@ namespace ReportViewerWebApplication
                     {
                         string querystring = report_url.Split(new string[] { "?" }, StringSplitOptions.None)[1];
                         string[] paramtersarray = querystring.Split('&');
-                        string command1 = paramtersarray[0].Split('=')[0];
-                        ReportPath = command1.ToString().Trim();
+                        ReportPath = paramtersarray[0].Split('=')[0].Trim();
                         int count1 = 0;
                         for (int i = 1; i < paramtersarray.Length; i++)
                         {
@@ -326,7 +325,7 @@ namespace ReportViewerWebApplication
             SqlConnection Con = new SqlConnection(ConfigurationManager.ConnectionStrings["MSQLSRS_ConnectionString"].ConnectionString);
             SqlCommand Cmd = new SqlCommand("SELECT [Parameter]" + " FROM [dbo].[Catalog]" + " WHERE [Path] = @Path", Con);
             Cmd.CommandType = System.Data.CommandType.Text;
-            Cmd.Parameters.AddWithValue("@Path", (object)report_path ?? string.Empty);
+            Cmd.Parameters.AddWithValue("@Path", report_path ?? string.Empty);
             using (Con)
             {
                 Con.Open();
@@ -367,7 +366,7 @@ namespace ReportViewerWebApplication
                                  "  WHERE [Path] = @Path", Con);
             Cmd.CommandType = System.Data.CommandType.Text;
             Cmd.Parameters.AddWithValue("@Parameter", CatalogXml);
-            Cmd.Parameters.AddWithValue("@Path", (object)report_path ?? string.Empty);
+            Cmd.Parameters.AddWithValue("@Path", report_path ?? string.Empty);
             using (Con)
             {
                 Con.Open();
