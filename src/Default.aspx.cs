@@ -154,17 +154,17 @@ namespace ReportViewerWebApplication
                                     var valuesFrom = from c in ele.Elements(@namespace + "ReportParameters").Elements(@namespace + "ReportParameter").Elements(@namespace + "ValidValues").Elements(@namespace + "DataSetReference").Elements(@namespace + "DataSetName")
                                                      select c;
 
-                                    var dataSource = from d in ele.Elements(@namespace + "DataSets").Elements(@namespace + "DataSet")
+                                    var dataSets = from d in ele.Elements(@namespace + "DataSets").Elements(@namespace + "DataSet")
                                                      select d;
 
                                     string reportDataSource = report_data_source.ToUpper();
-                                    foreach (XElement labelName in valuesFrom)
+                                    foreach (XElement dataSetName in valuesFrom)
                                     {
-                                        foreach (XElement dnameElement in dataSource)
+                                        foreach (XElement dataSet in dataSets)
                                         {
-                                            if (dnameElement.Attribute("Name").Value == labelName.Value)
+                                            if (dataSet.Attribute("Name").Value == dataSetName.Value)
                                             {
-                                                dnameElement.Element(@namespace + "Query").Element(@namespace + "DataSourceName").Value = reportDataSource.ToUpper();
+                                                dataSet.Element(@namespace + "Query").Element(@namespace + "DataSourceName").Value = reportDataSource.ToUpper();
                                             }
                                         }
                                     }
@@ -349,11 +349,11 @@ namespace ReportViewerWebApplication
             XElement xml = XElement.Load(new XmlNodeReader(doc));                        
             var paramNode = from c in xml.Elements("Parameter") select c;
             
-            foreach (XElement name in paramNode)
+            foreach (XElement parameterElement in paramNode)
             {
-                if (name.Element("Name").Value == ConfigurationManager.AppSettings["RDCEDataSourceParameterName"].ToString())
+                if (parameterElement.Element("Name").Value == ConfigurationManager.AppSettings["RDCEDataSourceParameterName"].ToString())
                 {
-                    XElement valueElement = name.Element("UsedInQuery");
+                    XElement valueElement = parameterElement.Element("UsedInQuery");
                     valueElement.Value = "True";
                 }
             }
