@@ -1,5 +1,5 @@
 #!/bin/bash
-# The tests, one a job: starts all (start.sh), asks Default.aspx through nginx, checks the page and the catalog.
+# The tests: starts all (start.sh), asks Default.aspx through nginx, checks the page and the catalog.
 cd "$(dirname "$0")" && mkdir -p run || exit 1
 bash start.sh > run/start.log 2>&1 &
 trap 'kill $!' EXIT
